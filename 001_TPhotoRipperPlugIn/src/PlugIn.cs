@@ -40,11 +40,11 @@ namespace TPhotoRipperPlugIn
         {
             Match match = R_ALBUM_LIST_URL.Match(aURL);
             if (match.Success)
-                return URLType.UT_AlbumList;
+                return URLType.IsAlbumList;
             match = R_ALBUM_URL.Match(aURL);
             if (match.Success)
-                return URLType.UT_AlbumPicList;
-            return URLType.UT_UnknowURL;
+                return URLType.IsAlbum;
+            return URLType.IsNothing;
         }
 
         public AlbumList GetAlbumList(string aURL, string aReferer)
