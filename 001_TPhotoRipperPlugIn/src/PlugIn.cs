@@ -111,7 +111,7 @@ namespace TPhotoRipperPlugIn
 
         public AlbumList GetAlbumList(string aURL, string aReferer, string aUsername, string aPassword)
         {
-            throw new Exception("The method or operation is not implemented.");
+            return GetAlbumList(aURL, aReferer);
         }
 
         public AlbumPicList GetAlbumPicList(string aURL, string aReferer)
@@ -280,7 +280,7 @@ namespace TPhotoRipperPlugIn
 			if (resultArray.Length < 2)
 				return 0;
 
-			return resultArray.Length;
+			return resultArray.Length - 1;
 		}
 
 		private string[] GetImageList2(string id)
@@ -419,7 +419,7 @@ namespace TPhotoRipperPlugIn
 
         public AlbumPicList GetAlbumPicList(string aURL, string aReferer, string aUsername, string aPassword)
         {
-            throw new Exception("The method or operation is not implemented.");
+            return GetAlbumPicList(aURL, aReferer);
         }
 
         #endregion
