@@ -55,11 +55,12 @@ namespace TPhotoRipperPlugInSDK
 
 		public override bool Equals(object obj)
 		{
+			if (!(obj is Album)) return base.Equals(obj);
 			Album aA = (Album)obj;
 
 			foreach (Album A in this.Items)
 			{
-				if (A.albumName == aA.albumURL) return true;
+				if (A.albumURL == aA.albumURL) return true;
 			}
 
 			return base.Equals(obj); 

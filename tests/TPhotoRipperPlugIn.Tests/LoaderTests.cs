@@ -67,6 +67,9 @@ namespace TPhotoRipperPlugIn.Tests
             albums.Add(new Album("Vol 1", "http://www.dm5.com/showcomic102/"));
             Assert.Equal(2, albums.Count);
             Assert.Equal("http://www.dm5.com/showcomic102/", albums[1].albumURL);
+            Assert.True(albums.Equals(new Album("Vol 2", "http://www.dm5.com/showcomic102/")));
+            Assert.False(albums.Equals(new AlbumList()));
+            Assert.False(albums.Equals(null));
         }
     }
 }
