@@ -59,14 +59,14 @@ namespace TPhotoRipperPlugIn
             wc.Headers.Add("user-agent", "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;)");
             wc.Encoding = Encoding.UTF8;
             string listHTML = wc.DownloadString(aURL);
-            Match listMath = new Regex("<tr><td align=\"center\" width=\"345\"><b>(?<listName>[^<]+)</b>", RegexOptions.Compiled).Match(listHTML);
-            if (listMath.Success)
+            Match listMatch = new Regex("<tr><td align=\"center\" width=\"345\"><b>(?<listName>[^<]+)</b>", RegexOptions.Compiled).Match(listHTML);
+            if (listMatch.Success)
             {
-                resultList.listName = listMath.Result("${listName}");
+                resultList.listName = listMatch.Result("${listName}");
             }
-            MatchCollection matchs = new Regex("<a href=\"(?<comicURL>[^\"]+)\"[^>]+>(?<comicName>[^<]+)</a>", RegexOptions.Compiled).Matches(listHTML);
+            MatchCollection matches = new Regex("<a href=\"(?<comicURL>[^\"]+)\"[^>]+>(?<comicName>[^<]+)</a>", RegexOptions.Compiled).Matches(listHTML);
             bool HitBar = false;
-            foreach (Match m in matchs)
+            foreach (Match m in matches)
             {
                 if (m.Result("${comicName}").Contains("版主"))
                     HitBar = true;
@@ -83,7 +83,7 @@ namespace TPhotoRipperPlugIn
             int caret = 0;
             if (resultList.Count == 0)
             {
-                foreach (Match m in matchs)
+                foreach (Match m in matches)
                 {
                     if (caret != 0)
                     {
