@@ -188,10 +188,7 @@ namespace TPhotoRipperPlugIn
             if (webReq == null)
                 return null;
 
-            HttpWebResponse rep = webReq.GetResponse() as HttpWebResponse;
-            if (rep == null)
-                return null;
-            return rep;
+            return webReq.GetResponse() as HttpWebResponse;
         }
 
         private HttpWebResponse GetWebResponsePost(string url, string args, Encoding enc)
@@ -413,8 +410,7 @@ namespace TPhotoRipperPlugIn
             tempDic.Add("__EVENTVALIDATION", "/wEWBgLuq6lLAq+u6rYIAtDvzu8MAtnqj9oKArursYYIAtWjxq8OPSHB69yL7pQsEzgUrlUjDoMq9Bs=");
             wc.UploadValues(@"http://www.dm5.com/UserInfo_inc.aspx", tempDic);
 
-            string headers = wc.ResponseHeaders.Get("Set-Cookie");
-            return headers;
+            return wc.ResponseHeaders.Get("Set-Cookie");
         }
 
         public AlbumPicList GetAlbumPicList(string aURL, string aReferer, string aUsername, string aPassword)

@@ -128,8 +128,7 @@ namespace TPhotoRipperPlugInSDK
 				try
 				{
 					_asmb = Assembly.LoadFrom(aPlugInPath);
-					bExists = (!(_asmb==null));
-					if (!(bExists))
+					if (_asmb==null)
 					{
 						_lastError = "Load PlugIn assembly failed";
 						return;
